@@ -60,6 +60,7 @@ namespace EasyCompact
             catch
             {
                 Console.WriteLine(Encoding.ASCII.GetString(Convert.FromBase64String("RXJyZXVyIGxvcnMgZGUgbGEgY29tcGFjdGlvbiBkZSBsYSBiYXNlICE=")));
+                System.Environment.ExitCode = 1;
             }
         }
 

@@ -32,8 +32,8 @@ namespace EasyCompact.Tests
                 .Select(f => Path.GetFileName(f) + " " + Convert.ToBase64String(File.ReadAllBytes(f))));
         }
 
-        // Returns the one line the run prints; it must exit 0.
-        private static string Run(string argument)
+        // Returns the one line the run prints; it must exit with exitCode.
+        private static string Run(string argument, int exitCode = 0)
         {
             var start = new ProcessStartInfo(Path.Combine(Folder, "EasyCompact.exe"), argument)
             {
@@ -44,7 +44,7 @@ namespace EasyCompact.Tests
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
+                Assert.Equal(exitCode, process.ExitCode);
                 string[] lines = output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                 Assert.Single(lines);
                 return lines[0];
@@ -71,7 +71,7 @@ namespace EasyCompact.Tests
         public void CompactsTheDatabaseBesideTheExeAndPutsItBack()
         {
             string success = CompactFresh("a.mdb");
-            Assert.NotEqual(Run(Encrypt("z.mdbsecret")), success);
+            Assert.NotEqual(Run(Encrypt("z.mdbsecret"), 1), success);
         }
 
         [Fact]
@@ -83,7 +83,7 @@ namespace EasyCompact.Tests
                 Run(""),
                 Run("not-base64!"),
                 Run(Encrypt("abc")),
-                Run(Encrypt("z.mdbsecret"))
+                Run(Encrypt("z.mdbsecret"), 1)
             };
             Assert.Equal(before, Listing());
             Assert.Equal(5, lines.Concat(new[] { CompactFresh("b.mdb") }).Distinct().Count());
