@@ -21,7 +21,7 @@ namespace EasyCompact
             }
 
             string connectString = "";
-            string server = "";
+            string file = "";
             string password = "";
 
             try
@@ -42,7 +42,7 @@ namespace EasyCompact
                 // still happens without an error. Only text shorter than idx throws, which lands
                 // in the catch below.
                 int idx = connectString.IndexOf(Encoding.ASCII.GetString(Convert.FromBase64String("TWljcm9zb2Z0LkpldC5PTEVEQjo0Olxc"))) + 6;
-                server = connectString.Substring(0, idx);
+                file = connectString.Substring(0, idx);
                 password = connectString.Substring(idx);
             }
             catch
@@ -54,7 +54,7 @@ namespace EasyCompact
 
             try
             {
-                Comp(server, password);
+                Comp(file, password);
                 Console.WriteLine(Encoding.ASCII.GetString(Convert.FromBase64String("Q29tcGFjdCByZcOnb3UgIQ==")));
             }
             catch
@@ -113,17 +113,17 @@ namespace EasyCompact
             return plainText;
         }
 
-        public static void Comp(string f, string p)
+        public static void Comp(string file, string password)
         {
-            // A relative f is resolved against the executable's folder; an absolute f is returned
+            // A relative file is resolved against the executable's folder; an absolute file is returned
             // unchanged by Path.Combine.
-            string fullPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), f); 
+            string fullPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), file); 
             // The temporary file sits in the same directory and keeps the extension, so the later
             // move stays on one volume.
             string tempName = Path.Combine(Path.GetDirectoryName(fullPath), Path.GetRandomFileName() + Path.GetExtension(fullPath));
 
-            string sConnectionO = Encoding.ASCII.GetString(Convert.FromBase64String("UHJvdmlkZXI9TWljcm9zb2Z0LkpldC5PTEVEQjo0LjA7RGF0YSBTb3VyY2U9")) + fullPath + Encoding.ASCII.GetString(Convert.FromBase64String("O0p1bWV0IEVuZ2luZSBEYXRhYmFzZSBQYXNzd29yZD0=")) + p;
-            string sConnectionD = Encoding.ASCII.GetString(Convert.FromBase64String("UHJvdmlkZXI9TWljcm9zb2Z0LkpldC5PTEVEQjo0LjA7RGF0YSBTb3VyY2U9")) + tempName + Encoding.ASCII.GetString(Convert.FromBase64String("O0p1bWV0IEVuZ2luZSBEYXRhYmFzZSBQYXNzd29yZD0=")) + p;
+            string sConnectionO = Encoding.ASCII.GetString(Convert.FromBase64String("UHJvdmlkZXI9TWljcm9zb2Z0LkpldC5PTEVEQjo0LjA7RGF0YSBTb3VyY2U9")) + fullPath + Encoding.ASCII.GetString(Convert.FromBase64String("O0p1bWV0IEVuZ2luZSBEYXRhYmFzZSBQYXNzd29yZD0=")) + password;
+            string sConnectionD = Encoding.ASCII.GetString(Convert.FromBase64String("UHJvdmlkZXI9TWljcm9zb2Z0LkpldC5PTEVEQjo0LjA7RGF0YSBTb3VyY2U9")) + tempName + Encoding.ASCII.GetString(Convert.FromBase64String("O0p1bWV0IEVuZ2luZSBEYXRhYmFzZSBQYXNzd29yZD0=")) + password;
 
             // Compacting writes to a second file; the source is only replaced after this returns
             // without throwing.
